@@ -1,0 +1,7 @@
+namespace Dravidor.Messaging.Abstractions;
+
+public interface IMessagingCurrentUser
+{
+    int? UserId { get; }
+    bool IsAdmin { get; }
+}

@@ -1,0 +1,16 @@
+namespace Dravidor.Messaging.Abstractions;
+
+public class MessagingPerson
+{
+    public int Id { get; set; }
+    public string FirstName { get; set; } = "";
+    public string LastName { get; set; } = "";
+    public string? AvatarUrl { get; set; }
+    public string? Title { get; set; }
+    public string? UserType { get; set; }
+    public bool IsActive { get; set; }
+    public DateTime? DeletedAt { get; set; }
+    public string? Language { get; set; }
+
+    public string FullName => (FirstName + " " + LastName).Trim();
+}
