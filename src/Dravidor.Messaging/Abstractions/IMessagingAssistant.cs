@@ -1,4 +1,6 @@
+using Dravidor.Messaging.Contracts;
 using Dravidor.Messaging.Domain;
+using Dravidor.Results;
 
 namespace Dravidor.Messaging.Abstractions;
 
@@ -16,4 +18,11 @@ public interface IMessagingAssistant
     /// Asistanın kanala cevap vermesini sağlar.
     /// </summary>
     Task ReplyAsync(int channelId, string text, int userId);
+
+    /// <summary>
+    /// Metni (ör. bir sistem mesajını) kısa bir özete çevirir. Varsayılan uygulama özetlemez;
+    /// çağıran o zaman kendi metnini kullanır.
+    /// </summary>
+    public Task<Result<string>> SummarizeChatAsync(string? text, IReadOnlyList<ChatPreviewLine> lines)
+        => Task.FromResult(Result<string>.Fail("Asistan özetlemiyor", 501));
 }

@@ -13,4 +13,8 @@ public class MessagingPerson
     public string? Language { get; set; }
 
     public string FullName => (FirstName + " " + LastName).Trim();
+    /// <summary>Ad soyad: <see cref="FullName"/>.</summary>
+    public string AdSoyad => FullName;
+    /// <summary>Görev adı: <see cref="Title"/>.</summary>
+    public string? RolAdi => Title;
 }

@@ -161,7 +161,7 @@ public class ChatController : ControllerBase
     [HttpPost("channels/{id}/members")]
     public async Task<IActionResult> AddMember(int id, [FromBody] AddChannelMemberRequest request)
     {
-        var result = await _service.AddMemberAsync(id, request.UserId, request.Role);
+        var result = await _service.AddChannelMemberAsync(id, request.UserId, request.Role);
         if (!result.Success) return StatusCode(result.StatusCode, new { Success = false, Error = result.Error });
         return Ok(new { Success = true });
     }

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Dravidor.Messaging.Abstractions;
 using Dravidor.Messaging.Domain;
-using Dravidor.Messaging.Hubs;
 using Dravidor.Results;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Dravidor.Messaging.Contracts;
 using Dravidor.Messaging.Domain;
-using Dravidor.Messaging.Persistence;
 using Dravidor.Messaging.Abstractions;
 using Dravidor.Results;
 using Microsoft.AspNetCore.SignalR;
@@ -124,4 +123,4 @@ public partial class ChatService
     }
 }
 
-public sealed record ChatSenderInfo(string? Name, string? AvatarUrl);
+public sealed record ChatSenderInfo(string? Name, string? AvatarUrl, string? Title = null);

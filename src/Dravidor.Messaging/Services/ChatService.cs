@@ -49,7 +49,7 @@ public partial class ChatService
                 GlobalTenantId = c.GlobalTenantId,
                 LastMessage = c.Messages
                     .OrderByDescending(m => m.CreatedAt)
-                    .Select(m => m.Content).FirstOrDefault(),
+                    .Select(m => new ChatChannelLastMessage { Id = m.Id, Content = m.Content, MessageType = m.MessageType, CreatedAt = m.CreatedAt }).FirstOrDefault(),
                 LastMessageSender = c.Messages
                     .OrderByDescending(m => m.CreatedAt)
                     .Join(_db.MessagingPeople, mg => mg.SenderId, u => u.Id, (mg, u) => u.FirstName + " " + u.LastName)

@@ -108,15 +108,7 @@ public partial class ChatService
             senderAvatar = u.AvatarUrl;
         }
 
-        Dictionary<string, List<int>>? reactions = null;
-        if (!string.IsNullOrEmpty(m.Reactions))
-        {
-            try
-            {
-                reactions = JsonSerializer.Deserialize<Dictionary<string, List<int>>>(m.Reactions);
-            }
-            catch { }
-        }
+        var reactions = ParseReactions(m);
 
         return new ChatMessageDto
         {
@@ -137,6 +129,21 @@ public partial class ChatService
             Reactions = reactions,
             CreatedAt = m.CreatedAt
         };
+    }
+
+    /// <summary>Mesajın JSON olarak saklanan tepkilerini (emoji → kullanıcılar) çözer.</summary>
+    private static Dictionary<string, List<int>>? ParseReactions(ChatMessage m)
+    {
+        Dictionary<string, List<int>>? reactions = null;
+        if (!string.IsNullOrEmpty(m.Reactions))
+        {
+            try
+            {
+                reactions = JsonSerializer.Deserialize<Dictionary<string, List<int>>>(m.Reactions);
+            }
+            catch { }
+        }
+        return reactions;
     }
 
     public async Task<Result<bool>> RemoveMemberAsync(int channelId, int userId)

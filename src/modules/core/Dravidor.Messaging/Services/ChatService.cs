@@ -84,7 +84,7 @@ public partial class ChatService
             .Select(m => m.ChannelId)
             .Intersect(
                 from ch in _db.ChatChannels
-                where archived ? ch.ArchivedAt != null : ch.ArchivedAt == null
+                where ch.IsArchived == archived
                 select ch.Id);
 
         var query = from ch in _db.ChatChannels
@@ -165,8 +165,8 @@ public partial class ChatService
     /// <param name="msg">Mesaj.</param>
     private async Task<string> SummarizeSystemMessageAsync(ChatMessage msg)
     {
-        if (!ChatMessageOperations.IsSystemMessage(msg)) return msg.Content ?? "";
-        if (_assistant is null) return ChatMessageOperations.SystemMessageDisplayText(msg.Content, null);
+        if (msg.MessageType != ChatMessageType.System) return msg.Content ?? "";
+        if (_assistant is null) return await CreateMemberChangeNoticeAsync(msg);
 
         var result = await _assistant.SummarizeChatAsync(msg.Content, Array.Empty<ChatPreviewLine>());
         if (result.Success && !string.IsNullOrWhiteSpace(result.Data))
@@ -175,7 +175,7 @@ public partial class ChatService
             return summary.Length <= 120 ? summary : summary[..117].TrimEnd() + "…";
         }
 
-        return ChatMessageOperations.SystemMessageDisplayText(msg.Content, null);
+        return await CreateMemberChangeNoticeAsync(msg);
     }
 
     /// <summary>
@@ -348,6 +348,9 @@ public partial class ChatService
     {
         if (limit <= 0) limit = 50;
         if (limit > 500) limit = 500; // Üst sınır
+        var userId = _currentUser.UserId ?? 0;
+        var hasAccess = await HasChannelAccessAsync(channelId, userId);
+        if (!hasAccess) return Result<List<ChatMessageDto>>.Fail("Bu kanala erişiminiz yok", 403);
 
         var query = _db.ChatMessages.AsQueryable()
             .Where(m => m.ChannelId == channelId && m.DeletedAt == null);
@@ -407,160 +410,11 @@ public partial class ChatService
                                 .FirstOrDefault() ?? ""
                         }).FirstOrDefault(),
                 Edited = r.Message.IsEdited,
-                Reactions = r.Message.Reactions,
+                Reactions = ParseReactions(r.Message),
                 CreatedAt = r.Message.CreatedAt
             });
         }
         return Result<List<ChatMessageDto>>.Ok(dtos);
-    }
-
-    /// <summary>
-    /// Mesajı/mesaj yanıtını veya —varsa— sesli/foto eklentisini kaydeder.
-    /// Ses blobu MessagingAttachment tablosuna yazılır (yalnız VoiceUrl ile aranır).
-    /// </summary>
-    /// <param name="channelId">Kanal kimliği.</param>
-    /// <param name="request">İstek nesnesi.</param>
-    public async Task<Result<ChatMessageDto>> SendMessageAsync(int channelId, SendMessageRequest request)
-    {
-        var userId = _currentUser.UserId ?? 0;
-        byte[]? audioBytes = null;
-        string? audioContentType = null;
-
-        if (!string.IsNullOrWhiteSpace(request.VoiceBase64))
-        {
-            try
-            {
-                audioBytes = Convert.FromBase64String(request.VoiceBase64);
-                audioContentType = request.AbTipi ?? "audio/mp4";
-
-                // Sesli mesaj üst sınırı sunucu tarafında zorunlu.
-                if (audioBytes.Length > VoiceMaxBytes)
-                    return Result<ChatMessageDto>.Fail($"Sesli mesaj çok büyük (en fazla {VoiceMaxBytes / (1024 * 1024)} MB).", 400);
-
-                // Kanal başına 500 MB toplam kota — veritabanı şişmesini önler. channelId 0 kota dışı.
-                var used = channelId == 0 ? 0
-                    : await _db.ChatMessages
-                        .Where(m => m.ChannelId == channelId && m.VoiceUrl != null && m.VoiceSize != null)
-                        .SumAsync(m => (long)m.VoiceSize!);
-                const long quotaLimit = 500L * 1024 * 1024;
-                if (used + audioBytes.Length > quotaLimit)
-                    return Result<ChatMessageDto>.Fail("Bu sohbetin sesli mesaj kotası doldu (en fazla 500 MB).", 507);
-            }
-            catch (FormatException)
-            {
-                return Result<ChatMessageDto>.Fail("Ses verisi geçersiz", 400);
-            }
-            catch (Exception ex)
-            {
-                _log?.LogWarning(ex, "Voice attachment save failed");
-                return Result<ChatMessageDto>.Fail("Ses dosyası kaydedilemedi", 500);
-            }
-        }
-
-        var messageType = ChatMessageType.Text;
-        string? voiceUrl = null;
-        string? fileName = null;
-        var voiceDuration = 0;
-
-        if (audioBytes is not null)
-        {
-            messageType = ChatMessageType.Voice;
-            voiceUrl = ChatAttachmentEndpoints.Url(0);
-            voiceDuration = request.VoiceDuration;
-        }
-        else if (request.MessageType is ChatMessageType.Image or ChatMessageType.File)
-        {
-            if (_attachments is null)
-                return Result<ChatMessageDto>.Fail("Dosya modülü kullanılamıyor", 500);
-
-            var fileResult = await _attachments.SaveFileAsync(request, userId);
-            if (!fileResult.Success || fileResult.Data is null)
-                return Result<ChatMessageDto>.Fail(fileResult.ErrorMessage ?? "Dosya kaydedilemedi", fileResult.StatusCode);
-
-            messageType = request.MessageType;
-            voiceUrl = fileResult.Data.VoiceUrl;
-            fileName = fileResult.Data.FileName;
-
-            if (audioBytes is null && string.IsNullOrWhiteSpace(request.Content))
-                request.Content = fileResult.Data.FileName;
-        }
-        else if (!string.IsNullOrWhiteSpace(request.VoiceFilePath)
-                 && !string.IsNullOrWhiteSpace(request.VoiceFileName)
-                 && _attachments is not null)
-        {
-            // Daha önce yüklenmiş bir kaydı referans alan eski istemciler için korunuyor.
-            var resolved = _attachments.ResolveReferenced(request.VoiceFilePath, request.VoiceFileName);
-            if (!resolved.Success)
-                return Result<ChatMessageDto>.Fail(resolved.ErrorMessage ?? "Dosya bulunamadı", resolved.StatusCode);
-
-            messageType = request.VoiceFileName!.EndsWith(".mp4") || request.VoiceFileName.EndsWith(".m4a")
-                ? ChatMessageType.Voice
-                : ChatMessageType.File;
-
-            voiceUrl = ChatAttachmentEndpoints.Url(0);
-            voiceDuration = request.VoiceDuration;
-        }
-        else if (!string.IsNullOrWhiteSpace(request.MessageType)
-                 && request.MessageType is ChatMessageType.System or ChatMessageType.Location or ChatMessageType.Contact)
-        {
-            messageType = request.MessageType;
-        }
-
-        var msg = new ChatMessage
-        {
-            ChannelId = channelId,
-            SenderId = userId,
-            MessageType = messageType,
-            Content = request.Content,
-            FileName = fileName,
-            VoiceUrl = voiceUrl,
-            VoiceDuration = voiceDuration,
-            ReplyToId = request.ReplyToId
-        };
-
-        _db.ChatMessages.Add(msg);
-        await _db.SaveChangesAsync();
-
-        // Ses baytı henüz bağlanmadı: şimdi mesaj kimliği var, ek kaydı oluşturulur.
-        if (audioBytes is not null && (msg.VoiceUrl?.EndsWith("/0") ?? false))
-        {
-            msg.VoiceUrl = ChatAttachmentEndpoints.Url(msg.Id);
-            _db.MessagingAttachments.Add(new MessagingAttachment
-            {
-                ChatMessageId = msg.Id,
-                ContentType = audioContentType ?? "application/octet-stream",
-                SizeBytes = audioBytes.Length,
-                UploadedBy = userId,
-                UploadedAt = DateTime.UtcNow,
-                Content = audioBytes
-            });
-            await _db.SaveChangesAsync();
-        }
-
-        var senderProfile = await _db.MessagingPeople.Where(p => p.Id == userId)
-            .Select(p => new { p.AdSoyad, p.RolAdi }).FirstOrDefaultAsync();
-
-        // Anılanlara bildirim: @isim yazılan ve o anda üyesi olan kişilere
-        await AnilanlaraBildirAsync(channelId, msg, request.MentionedUserIds, senderProfile?.AdSoyad ?? "");
-
-        var dto = new ChatMessageDto
-        {
-            Id = msg.Id,
-            ChannelId = msg.ChannelId,
-            SenderId = msg.SenderId,
-            SenderName = senderProfile?.AdSoyad,
-            SenderPosition = senderProfile?.RolAdi ?? "",
-            MessageType = msg.MessageType,
-            Content = msg.Content,
-            FileName = msg.FileName,
-            VoiceUrl = msg.VoiceUrl,
-            VoiceDuration = msg.VoiceDuration,
-            IsPinned = msg.IsPinned,
-            ReplyToId = msg.ReplyToId,
-            CreatedAt = msg.CreatedAt
-        };
-
-        return Result<ChatMessageDto>.Ok(dto);
     }
 
     /// <summary>
@@ -708,11 +562,6 @@ public partial class ChatService
     }
 
     /// <summary>
-    /// Mesaj okuyan kişi — ad-soyad + şube (abbr) + okuma zamanı.
-    /// </summary>
-    public record MessageReader(int UserId, string FullName, string SubeAbbr, DateTime? ReadAt);
-
-    /// <summary>
     /// Okuyan kişi listesi: kanal üyelerinin mesajı okuma durumu.
     /// Mesajı görmeyenler de listelenir (okumamış).
     /// </summary>
@@ -730,12 +579,12 @@ public partial class ChatService
         foreach (var m in members)
         {
             var person = await _db.MessagingPeople.Where(p => p.Id == m.UserId)
-                .Select(p => new { p.AdSoyad, p.SubeAbbr }).FirstOrDefaultAsync();
+                .Select(p => new { p.AdSoyad, p.AvatarUrl }).FirstOrDefaultAsync();
             if (person is null) continue;
             readers.Add(new MessageReader(
                 m.UserId,
                 person.AdSoyad,
-                person.SubeAbbr ?? "",
+                person.AvatarUrl,
                 m.LastReadAt != null && m.LastReadAt >= msg.CreatedAt ? m.LastReadAt : null));
         }
 
