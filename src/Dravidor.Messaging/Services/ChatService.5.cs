@@ -36,9 +36,8 @@ public partial class ChatService
             var attached = await _attachments.AttachToChannelAsync(request.FileUrl, channelId, userId);
             if (attached.HasValue)
             {
-                var (newUrl, error) = attached.Value;
-                if (error != null) return Result<ChatMessageDto>.Fail(error, 404);
-                request.FileUrl = newUrl;
+                var (_, fileName) = attached.Value;
+                request.FileName ??= fileName;
             }
         }
 
@@ -59,6 +58,8 @@ public partial class ChatService
 
         _db.ChatMessages.Add(msg);
         await _db.SaveChangesAsync();
+        await _db.ChatChannels.Where(c => c.Id == channelId)
+            .ExecuteUpdateAsync(s => s.SetProperty(c => c.LastMessageAt, msg.CreatedAt));
 
         var sender = await _db.MessagingPeople.Where(u => u.Id == userId)
             .Select(u => new { FullName = u.FullName, AvatarUrl = u.AvatarUrl })

@@ -112,7 +112,11 @@ public partial class ChatService
             SenderAvatarUrl = u?.AvatarUrl,
             CreatedAt = m.CreatedAt,
             IsEdited = m.IsEdited,
-            EditedAt = m.EditedAt
+            EditedAt = m.EditedAt,
+            IsPinned = m.IsPinned,
+            FileSize = m.FileSize,
+            DurationMs = m.DurationMs,
+            Reactions = ParseReactions(m)
         };
     }
 
@@ -273,10 +277,10 @@ public partial class ChatService
         var actorId = _currentUser.UserId;
         var data = JsonSerializer.Serialize(new
         {
-            type = "member_added",
+            kind = "member_added",
             added_by = actorId,
-            added_user_id = userId,
-            is_external = isExternalOrGuest
+            targetUserId = userId,
+            targetIsExternal = isExternalOrGuest
         });
 
         _db.ChatMessages.Add(new ChatMessage

@@ -227,7 +227,8 @@ public partial class ChatService
             Name = request.Type == "dm" ? request.Name : (request.Name ?? string.Empty).Trim(),
             Type = request.Type,
             Description = request.Description,
-            IsPrivate = request.IsPrivate
+            IsPrivate = request.IsPrivate,
+            OwnerUserId = userId
         };
 
         _db.ChatChannels.Add(channel);
