@@ -60,7 +60,7 @@ public partial class ChatService
                 UnreadCount = c.Messages.Count(msg =>
                     msg.CreatedAt > c.Members
                         .Where(mb => mb.UserId == userId)
-                        .Select(mb => mb.LastReadAt)
+                        .Select(mb => mb.LastReadAt ?? DateTime.MinValue)
                         .FirstOrDefault()
                     && msg.SenderId != userId)
             })
