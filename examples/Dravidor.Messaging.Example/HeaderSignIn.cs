@@ -9,7 +9,7 @@ namespace Dravidor.Messaging.Example;
 
 public class HeaderSignIn : AuthenticationHandler<AuthenticationSchemeOptions>
 {
-    public const string Scheme = "Header";
+    public const string SchemeName = "Header";
 
     public HeaderSignIn(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder)
         : base(options, logger, encoder) { }
@@ -22,7 +22,7 @@ public class HeaderSignIn : AuthenticationHandler<AuthenticationSchemeOptions>
         var claims = new List<Claim> { new(ClaimTypes.NameIdentifier, userId.ToString()) };
         var role = Request.Headers["X-User-Role"].ToString();
         if (role.Length > 0) claims.Add(new Claim(ClaimTypes.Role, role));
-        var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, Scheme));
-        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(principal, Scheme)));
+        var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, SchemeName));
+        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(principal, SchemeName)));
     }
 }

@@ -6,8 +6,8 @@ using Microsoft.EntityFrameworkCore;
 
 var builder = WebApplication.CreateBuilder(args);
 
-builder.Services.AddAuthentication(HeaderSignIn.Scheme)
-    .AddScheme<AuthenticationSchemeOptions, HeaderSignIn>(HeaderSignIn.Scheme, null);
+builder.Services.AddAuthentication(HeaderSignIn.SchemeName)
+    .AddScheme<AuthenticationSchemeOptions, HeaderSignIn>(HeaderSignIn.SchemeName, null);
 builder.Services.AddAuthorization();
 builder.Services.AddHttpContextAccessor();
 

@@ -181,6 +181,7 @@ public class ChatApiTests : IDisposable
         var thread = await _ayse.GetAsync($"/api/chat/messages/{parent}/thread").Data();
 
         Assert.Equal([parent, reply], thread.Ids());
+        Assert.Equal("Yazılım Geliştirici", thread[1].GetProperty("senderTitle").GetString());
     }
 
     [Fact]

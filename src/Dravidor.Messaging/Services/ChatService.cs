@@ -110,13 +110,13 @@ public partial class ChatService
             ReplyToId = m.ReplyToId,
             SenderTitle = u?.Title,
             SenderAvatarUrl = u?.AvatarUrl,
-            CreatedAt = m.CreatedAt,
-            IsEdited = m.IsEdited,
-            EditedAt = m.EditedAt,
             IsPinned = m.IsPinned,
             FileSize = m.FileSize,
             DurationMs = m.DurationMs,
-            Reactions = ParseReactions(m)
+            Reactions = ParseReactions(m),
+            CreatedAt = m.CreatedAt,
+            IsEdited = m.IsEdited,
+            EditedAt = m.EditedAt
         };
     }
 
@@ -131,7 +131,7 @@ public partial class ChatService
         var senderIds = messages.Select(m => m.SenderId).Distinct().ToList();
         var users = await _db.MessagingPeople.AsNoTracking()
             .Where(u => senderIds.Contains(u.Id))
-            .ToDictionaryAsync(u => u.Id, u => new ChatSenderInfo(u.FullName, u.AvatarUrl));
+            .ToDictionaryAsync(u => u.Id, u => new ChatSenderInfo(u.FullName, u.AvatarUrl, u.Title));
 
         var replyIds = messages.Where(m => m.ReplyToId.HasValue).Select(m => m.ReplyToId!.Value).Distinct().ToList();
         var replies = await _db.ChatMessages.AsNoTracking()

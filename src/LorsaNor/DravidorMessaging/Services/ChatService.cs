@@ -65,7 +65,7 @@ public partial class ChatService
 
         var senderIds = allMsgs.Select(m => m.SenderId).Distinct().ToList();
         var users = await _db.MessagingPeople.Where(u => senderIds.Contains(u.Id)).ToListAsync();
-        var usersDict = users.ToDictionary(u => u.Id, u => new ChatSenderInfo(u.FullName, u.AvatarUrl));
+        var usersDict = users.ToDictionary(u => u.Id, u => new ChatSenderInfo(u.FullName, u.AvatarUrl, u.Title));
 
         return Result<List<ChatMessageDto>>.Ok(allMsgs.Select(m => MapMessageDto(m, usersDict)).ToList());
     }
@@ -79,7 +79,7 @@ public partial class ChatService
 
         var senderIds = messages.Select(m => m.SenderId).Distinct().ToList();
         var users = await _db.MessagingPeople.Where(u => senderIds.Contains(u.Id)).ToListAsync();
-        var usersDict = users.ToDictionary(u => u.Id, u => new ChatSenderInfo(u.FullName, u.AvatarUrl));
+        var usersDict = users.ToDictionary(u => u.Id, u => new ChatSenderInfo(u.FullName, u.AvatarUrl, u.Title));
 
         return Result<List<ChatMessageDto>>.Ok(messages.Select(m => MapMessageDto(m, usersDict)).ToList());
     }
@@ -93,7 +93,7 @@ public partial class ChatService
 
         var senderIds = messages.Select(m => m.SenderId).Distinct().ToList();
         var users = await _db.MessagingPeople.Where(u => senderIds.Contains(u.Id)).ToListAsync();
-        var usersDict = users.ToDictionary(u => u.Id, u => new ChatSenderInfo(u.FullName, u.AvatarUrl));
+        var usersDict = users.ToDictionary(u => u.Id, u => new ChatSenderInfo(u.FullName, u.AvatarUrl, u.Title));
 
         return Result<List<ChatMessageDto>>.Ok(messages.Select(m => MapMessageDto(m, usersDict)).ToList());
     }

@@ -227,8 +227,8 @@ public partial class ChatService
             Name = request.Type == "dm" ? request.Name : (request.Name ?? string.Empty).Trim(),
             Type = request.Type,
             Description = request.Description,
-            IsPrivate = request.IsPrivate,
-            OwnerUserId = userId
+            OwnerUserId = userId,
+            IsPrivate = request.IsPrivate
         };
 
         _db.ChatChannels.Add(channel);
