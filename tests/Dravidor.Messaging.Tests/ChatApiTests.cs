@@ -42,6 +42,7 @@ public class ChatApiTests : IDisposable
         Assert.DoesNotContain(channel, (await _mehmet.GetAsync("/api/chat/channels").Data()).Ids());
         var archivedList = await _mehmet.GetAsync("/api/chat/channels?archived=true").Data();
         Assert.Equal(1, archivedList.Find(channel).GetProperty("ownerUserId").GetInt32());
+        Assert.True(archivedList.Find(channel).GetProperty("isArchived").GetBoolean());
         await _ayse.PostAsync($"/api/chat/channels/{channel}/archive", null).Data();
         Assert.Contains(channel, (await _mehmet.GetAsync("/api/chat/channels").Data()).Ids());
     }

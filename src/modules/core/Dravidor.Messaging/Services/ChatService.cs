@@ -97,6 +97,7 @@ public partial class ChatService
                         Type = ch.Type,
                         Description = ch.Description,
                         IsPrivate = ch.IsPrivate,
+                        IsArchived = ch.IsArchived,
                         MemberCount = _db.ChatChannelMembers
                             .Count(m => m.ChannelId == ch.Id
                                 && _db.MessagingPeople.Any(u => u.Id == m.UserId)),
