@@ -44,4 +44,16 @@ public class SendWithHostSeamsTests : IDisposable
 
         Assert.Equal([(channel, "@asistan özetle")], _assistant.Replies);
     }
+
+    [Fact]
+    public async Task System_message_reads_as_text_when_the_assistant_does_not_summarise()
+    {
+        var ayse = _host.As(1);
+        var channel = await ayse.CreateChannel("Özet", 2);
+
+        await ayse.Post($"/api/chat/channels/{channel}/members", new { userId = 3 }).Data();
+
+        var notice = Assert.Single((await ayse.Messages(channel)).EnumerateArray());
+        Assert.Equal("Zeynep Kaya eklendi", notice.GetProperty("content").GetString());
+    }
 }
