@@ -53,8 +53,8 @@ public class ChatApiTests : IDisposable
         await _ayse.CreateChannel("Satış", 2);
         await _mehmet.Post("/api/chat/channels", new { name = " satış ", type = "group" }).Data(409);
 
-        var dm = await _ayse.Post("/api/chat/channels", new { name = "Mehmet", type = "dm", memberIds = new[] { 2 } }).Data();
-        var again = await _mehmet.Post("/api/chat/channels", new { name = "Ayşe", type = "dm", memberIds = new[] { 1 } }).Data();
+        var dm = await _ayse.Post("/api/chat/channels", new { type = "dm", memberIds = new[] { 2 } }).Data();
+        var again = await _mehmet.Post("/api/chat/channels", new { type = "dm", memberIds = new[] { 1 } }).Data();
 
         Assert.Equal(dm.GetProperty("id").GetInt32(), again.GetProperty("id").GetInt32());
     }

@@ -7,7 +7,7 @@ namespace Dravidor.Messaging.Domain;
 public class ChatChannel : IAuditedEntity, ISoftDeletable, ICompanyScoped
 {
     public int Id { get; set; }
-    public string Name { get; set; } = "";
+    public string? Name { get; set; } = "";
     public string Type { get; set; } = "group";
     public string? Description { get; set; }
     public bool IsPrivate { get; set; }
