@@ -124,6 +124,7 @@ public class ChatApiTests : IDisposable
 
         Assert.True(pinned.GetProperty("isPinned").GetBoolean());
         Assert.True(Assert.Single(list.EnumerateArray()).GetProperty("isPinned").GetBoolean());
+        await _zeynep.GetAsync($"/api/chat/channels/{channel}/pinned").Data(403);
         await _mehmet.PostAsync($"/api/chat/messages/{id}/pin", null).Data();
         Assert.Empty((await _ayse.GetAsync($"/api/chat/channels/{channel}/pinned").Data()).EnumerateArray());
     }
@@ -155,6 +156,7 @@ public class ChatApiTests : IDisposable
         Assert.Equal(System.Text.Json.JsonValueKind.String, readAt[2]);
         Assert.Equal(System.Text.Json.JsonValueKind.Null, readAt[3]);
         await _zeynep.PostAsync("/api/chat/channels/999/read", null).Data(404);
+        await _host.As(4).GetAsync($"/api/chat/messages/{id}/readers").Data(404);
     }
 
     [Fact]
@@ -183,6 +185,7 @@ public class ChatApiTests : IDisposable
 
         Assert.Equal([parent, reply], thread.Ids());
         Assert.Equal("Yazılım Geliştirici", thread[1].GetProperty("senderTitle").GetString());
+        await _zeynep.GetAsync($"/api/chat/messages/{parent}/thread").Data(404);
     }
 
     [Fact]
@@ -197,6 +200,8 @@ public class ChatApiTests : IDisposable
 
         Assert.Equal("/files/rapor.pdf", file.GetProperty("fileUrl").GetString());
         Assert.Equal("rapor.pdf", file.GetProperty("fileName").GetString());
+        Assert.Equal("/files/rapor.pdf", (await _mehmet.Messages(channel))[1].GetProperty("fileUrl").GetString());
+        await _zeynep.GetAsync($"/api/chat/channels/{channel}/files").Data(403);
     }
 
     [Fact]
@@ -210,6 +215,7 @@ public class ChatApiTests : IDisposable
         Assert.Equal("Ayşe Yılmaz", byUser[1].GetProperty("adSoyad").GetString());
         Assert.Equal("admin", byUser[1].GetProperty("role").GetString());
         Assert.Equal("Yazılım Geliştirici", byUser[2].GetProperty("rolAdi").GetString());
+        await _zeynep.GetAsync($"/api/chat/channels/{channel}/members").Data(403);
     }
 
     [Fact]

@@ -54,6 +54,8 @@ public partial class ChatService
         var parentMsg = await _db.ChatMessages.FirstOrDefaultAsync(m => m.Id == messageId);
         if (parentMsg == null)
             return Result<List<ChatMessageDto>>.Fail("Mesaj bulunamadı", 404);
+        if (!await HasChannelAccessAsync(parentMsg.ChannelId, _currentUser.UserId ?? 0))
+            return Result<List<ChatMessageDto>>.Fail("Mesaj bulunamadı", 404);
 
         var replies = await _db.ChatMessages
             .Where(m => m.ReplyToId == messageId)
@@ -72,6 +74,8 @@ public partial class ChatService
 
     public async Task<Result<List<ChatMessageDto>>> GetPinnedMessagesAsync(int channelId)
     {
+        if (!await HasChannelAccessAsync(channelId, _currentUser.UserId ?? 0))
+            return Result<List<ChatMessageDto>>.Fail("Bu kanala erişiminiz yok", 403);
         var messages = await _db.ChatMessages
             .Where(m => m.ChannelId == channelId && m.IsPinned)
             .OrderByDescending(m => m.CreatedAt)
@@ -86,6 +90,8 @@ public partial class ChatService
 
     public async Task<Result<List<ChatMessageDto>>> GetChannelFilesAsync(int channelId)
     {
+        if (!await HasChannelAccessAsync(channelId, _currentUser.UserId ?? 0))
+            return Result<List<ChatMessageDto>>.Fail("Bu kanala erişiminiz yok", 403);
         var messages = await _db.ChatMessages
             .Where(m => m.ChannelId == channelId && m.FileUrl != null && m.DeletedAt == null)
             .OrderByDescending(m => m.CreatedAt)

@@ -323,6 +323,8 @@ public partial class ChatService
     /// <param name="channelId">Kanal kimliği.</param>
     public async Task<Result<List<object>>> GetMembersAsync(int channelId)
     {
+        if (!await HasChannelAccessAsync(channelId, _currentUser.UserId ?? 0))
+            return Result<List<object>>.Fail("Bu kanala erişiminiz yok", 403);
         var query = from m in _db.ChatChannelMembers
                     where m.ChannelId == channelId
                     join person in _db.MessagingPeople on m.UserId equals person.Id
@@ -395,6 +397,7 @@ public partial class ChatService
                     ? await SummarizeSystemMessageAsync(r.Message)
                     : r.Message.Content,
                 FileName = r.Message.FileName,
+                FileUrl = r.Message.FileUrl,
                 IsPinned = r.Message.IsPinned,
                 ReplyToId = r.Message.ReplyToId,
                 ReplyPreview = r.Message.ReplyToId == null ? null
@@ -572,6 +575,8 @@ public partial class ChatService
     {
         var msg = await _db.ChatMessages.FirstOrDefaultAsync(m => m.Id == messageId);
         if (msg is null) return Result<List<MessageReader>>.Fail("Mesaj bulunamadı", 404);
+        if (!await HasChannelAccessAsync(msg.ChannelId, _currentUser.UserId ?? 0))
+            return Result<List<MessageReader>>.Fail("Mesaj bulunamadı", 404);
 
         var readers = new List<MessageReader>();
         var members = await _db.ChatChannelMembers
