@@ -32,6 +32,7 @@ public class ChatFeatureApiTests : IDisposable
 
         Assert.Equal([0, 1], Counts(results));
         Assert.Equal([2], results.GetProperty("options")[1].GetProperty("voterIds").EnumerateArray().Select(v => v.GetInt32()));
+        await _zeynep.GetAsync($"/api/chat/polls/{id}/results").Data(404);
     }
 
     [Fact]
@@ -78,6 +79,7 @@ public class ChatFeatureApiTests : IDisposable
         var polls = await _mehmet.GetAsync($"/api/chat/polls/channel/{channel}").Data();
 
         Assert.Equal([first, second], polls.Ids().Order());
+        await _zeynep.GetAsync($"/api/chat/polls/channel/{channel}").Data(403);
     }
 
     [Fact]
@@ -114,6 +116,7 @@ public class ChatFeatureApiTests : IDisposable
 
         Assert.Equal(reply, thread.GetProperty("topic").GetProperty("acceptedReplyId").GetInt32());
         Assert.Equal([true, false], thread.GetProperty("replies").EnumerateArray().Select(r => r.GetProperty("isAccepted").GetBoolean()));
+        await _zeynep.GetAsync($"/api/chat/forum/topics/{topic}").Data(404);
     }
 
     [Fact]
@@ -130,6 +133,7 @@ public class ChatFeatureApiTests : IDisposable
 
         Assert.Equal([topics[0]], page.Ids());
         Assert.Equal(1, page[0].GetProperty("replyCount").GetInt32());
+        await _zeynep.GetAsync($"/api/chat/forum/channel/{channel}").Data(403);
     }
 
     [Fact]

@@ -90,14 +90,16 @@ public class ChatFeatureService
     public async Task<Result<ChatPollDto>> GetPollResultsAsync(int pollId)
     {
         var polls = await PollDtosAsync(_db.ChatPolls.Where(p => p.Id == pollId));
-        return polls.Count == 0
+        return polls.Count == 0 || !await _chat.HasChannelAccessAsync(polls[0].ChannelId, _currentUser.UserId ?? 0)
             ? Result<ChatPollDto>.Fail("Anket bulunamadı", 404)
             : Result<ChatPollDto>.Ok(polls[0]);
     }
 
     /// <summary>Kanalın anketleri, yeniden eskiye.</summary>
     public async Task<Result<List<ChatPollDto>>> GetChannelPollsAsync(int channelId) =>
-        Result<List<ChatPollDto>>.Ok(await PollDtosAsync(_db.ChatPolls.Where(p => p.ChannelId == channelId)));
+        !await _chat.HasChannelAccessAsync(channelId, _currentUser.UserId ?? 0)
+            ? Result<List<ChatPollDto>>.Fail("Bu kanala erişiminiz yok", 403)
+            : Result<List<ChatPollDto>>.Ok(await PollDtosAsync(_db.ChatPolls.Where(p => p.ChannelId == channelId)));
 
     private async Task<List<ChatPollDto>> PollDtosAsync(IQueryable<ChatPoll> query)
     {
@@ -208,6 +210,8 @@ public class ChatFeatureService
     /// <summary>Kanalın forum konuları, sayfa sayfa (yeniden eskiye).</summary>
     public async Task<Result<List<ChatForumTopicDto>>> GetForumTopicsAsync(int channelId, int page, int pageSize)
     {
+        if (!await _chat.HasChannelAccessAsync(channelId, _currentUser.UserId ?? 0))
+            return Result<List<ChatForumTopicDto>>.Fail("Bu kanala erişiminiz yok", 403);
         (page, pageSize) = Sayfa(page, pageSize);
         var rows = await _db.ChatForumTopics
             .Where(t => t.ChannelId == channelId)
@@ -222,7 +226,8 @@ public class ChatFeatureService
     public async Task<Result<ChatForumThreadDto>> GetTopicWithRepliesAsync(int topicId)
     {
         var topic = await _db.ChatForumTopics.AsNoTracking().FirstOrDefaultAsync(t => t.Id == topicId);
-        if (topic == null) return Result<ChatForumThreadDto>.Fail("Konu bulunamadı", 404);
+        if (topic == null || !await _chat.HasChannelAccessAsync(topic.ChannelId, _currentUser.UserId ?? 0))
+            return Result<ChatForumThreadDto>.Fail("Konu bulunamadı", 404);
 
         var replies = await _db.ChatForumReplies.AsNoTracking()
             .Where(r => r.TopicId == topicId).OrderBy(r => r.CreatedAt).ThenBy(r => r.Id).ToListAsync();
