@@ -194,7 +194,7 @@ public class LibraryTests : IDisposable
     }
 
     [Fact]
-    public async Task LeaveDmsAsync_removes_the_users_non_dm_memberships_as_its_comment_says()
+    public async Task LeaveDmsAsync_removes_only_the_users_dm_memberships()
     {
         using var db = Db();
         var group = Channel(db, "Grup", "group", (1, "member"), (2, "member"));
@@ -203,8 +203,8 @@ public class LibraryTests : IDisposable
         var left = await ChatService.LeaveDmsAsync(db, 1);
 
         Assert.Equal(1, left);
-        Assert.Equal([dm.Id], await db.ChatChannelMembers.Where(m => m.UserId == 1).Select(m => m.ChannelId).ToListAsync());
-        Assert.True(await db.ChatChannelMembers.AnyAsync(m => m.ChannelId == group.Id && m.UserId == 2));
+        Assert.Equal([group.Id], await db.ChatChannelMembers.Where(m => m.UserId == 1).Select(m => m.ChannelId).ToListAsync());
+        Assert.True(await db.ChatChannelMembers.AnyAsync(m => m.ChannelId == dm.Id && m.UserId == 2));
     }
 
     [Fact]

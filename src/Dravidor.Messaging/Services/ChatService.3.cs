@@ -49,9 +49,9 @@ public partial class ChatService
 
     public static async Task<int> LeaveDmsAsync(IMessagingDbContext db, int userId)
     {
-        // DM olmayan kanal üyeliklerini bul
+        // DM kanal üyeliklerini bul
         var dmChannels = await db.ChatChannelMembers
-            .Where(m => m.UserId == userId && !db.ChatChannels.Any(c => c.Id == m.ChannelId && c.Type == "dm"))
+            .Where(m => m.UserId == userId && db.ChatChannels.Any(c => c.Id == m.ChannelId && c.Type == "dm"))
             .ToListAsync();
 
         if (dmChannels.Count == 0) return 0;
