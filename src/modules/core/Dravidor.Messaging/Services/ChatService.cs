@@ -529,6 +529,11 @@ public partial class ChatService
                 await _db.SaveChangesAsync();
             }
         }
+        else if (await _db.ChatChannels.FirstOrDefaultAsync(c => c.Id == msg.ChannelId && c.PinnedMessageId == msg.Id) is { } channel)
+        {
+            channel.PinnedMessageId = null;
+            await _db.SaveChangesAsync();
+        }
 
         return Result<bool>.Ok(msg.IsPinned);
     }
