@@ -56,6 +56,6 @@ public static class ChatChannelNames
 {
     public const string Company = "Genel Sohbet";
 
-    /// <summary>Verilen türdeki kanalın kayıtlı adını verir (baştaki/sondaki boşluklar temizlenir).</summary>
-    public static string Rename(string type, string name) => name.Trim();
+    /// <summary>Verilen türdeki kanalın kayıtlı adını verir: genel kanalda sabit ad, ötekilerde baştaki/sondaki boşluklar temizlenir.</summary>
+    public static string Rename(string type, string name) => type == ChatChannelType.General ? Company : name.Trim();
 }
