@@ -98,6 +98,7 @@ public class ChatService(IMessagingDbContext _db, ICurrentUser _currentUser)
         };
 
         _db.ChatChannels.Add(channel);
+        await _db.SaveChangesAsync();
 
         // Oluşturanı member olarak ekle
         _db.ChatChannelMembers.Add(new ChatChannelMember
@@ -170,6 +171,8 @@ public class ChatService(IMessagingDbContext _db, ICurrentUser _currentUser)
     public async Task<Result<ChatMessageDto>> SendMessageAsync(int channelId, string content, string? description = null)
     {
         var userId = _currentUser.UserId ?? 0;
+        if (!await _db.ChatChannelMembers.AnyAsync(m => m.ChannelId == channelId && m.UserId == userId))
+            return Result<ChatMessageDto>.Fail("Bu kanalın üyesi değilsiniz", 403);
 
         var msg = new ChatMessage
         {
@@ -235,6 +238,12 @@ public class ChatService(IMessagingDbContext _db, ICurrentUser _currentUser)
         var channel = await _db.ChatChannels.FindAsync(channelId);
         if (channel == null)
             return Result.Fail("Kanal bulunamadı", 404);
+
+        // Sadece owner ya da admin arşivleyebilir
+        var membership = await _db.ChatChannelMembers
+            .FirstOrDefaultAsync(m => m.ChannelId == channelId && m.UserId == (_currentUser.UserId ?? 0));
+        if (membership == null || (membership.Role != "owner" && membership.Role != "admin"))
+            return Result.Fail("Bu işlem için yetkiniz yok", 403);
 
         channel.IsArchived = archive;
         channel.UpdatedAt = DateTime.UtcNow;
