@@ -78,8 +78,7 @@ public abstract class MessagingDbContext : DbContext, IMessagingDbContext
         }
 
         // Kurum damgası: yeni eklenen ve kurumu boş kayıtlara StampCompanyId yazılır.
-        var stamp = StampCompanyId;
-        if (stamp is { } companyId)
+        if (StampCompanyId is { } companyId)
         {
             foreach (var entry in ChangeTracker.Entries<ICompanyScoped>())
             {

@@ -16,7 +16,6 @@ public partial class ChatService
     public async Task<List<ChatChannelDto>> GetAccessibleChannelsAsync(int userId)
     {
         var isAdmin = _currentUser.IsAdmin;
-        var archived = isAdmin;
 
         var memberChannelIds = await _db.ChatChannelMembers.AsNoTracking()
             .Where(m => m.UserId == userId).Select(m => m.ChannelId).ToListAsync();
@@ -31,7 +30,7 @@ public partial class ChatService
         var partnerMap = await DmPartnerMapAsync(dmChannelIds, userId);
 
         var result = await _db.ChatChannels.AsNoTracking()
-            .Where(c => channelIds.Contains(c.Id) && (archived || !c.IsArchived))
+            .Where(c => channelIds.Contains(c.Id) && (isAdmin || !c.IsArchived))
             .Select(c => new ChatChannelDto
             {
                 Id = c.Id,
@@ -143,7 +142,7 @@ public partial class ChatService
             .Select(m => new { m.UserId, m.LastReadAt })
             .ToListAsync();
 
-        var dtos = messages.Select(m =>
+        return messages.Select(m =>
         {
             var dto = MapMessageDto(m, users);
             dto.ReadBy = reads
@@ -154,8 +153,6 @@ public partial class ChatService
                 dto.ReplyTo = MapMessageDto(reply, users);
             return dto;
         }).ToList();
-
-        return dtos;
     }
 
     public async Task<Result<ChatMessageDto>> EditMessageCheckedAsync(int messageId, string newContent)
@@ -193,7 +190,7 @@ public partial class ChatService
             .Join(_db.MessagingPeople, m => m.UserId, u => u.Id, (m, u) => new { m.UserId, u.FullName, u.AvatarUrl, m.LastReadAt })
             .ToListAsync();
 
-        var result = reads
+        return reads
             .Select(r => new MessageReader(r.UserId,
                 r.FullName,
                 r.AvatarUrl,
@@ -202,8 +199,6 @@ public partial class ChatService
             .ThenByDescending(r => r.ReadAt)
             .ThenBy(r => r.Name)
             .ToList();
-
-        return result;
     }
 
     public sealed partial record MessageReader;

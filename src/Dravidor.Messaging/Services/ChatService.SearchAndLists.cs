@@ -114,8 +114,6 @@ public partial class ChatService
             senderAvatar = u.AvatarUrl;
         }
 
-        var reactions = ParseReactions(m);
-
         return new ChatMessageDto
         {
             Id = m.Id,
@@ -132,7 +130,7 @@ public partial class ChatService
             FileName = m.FileName,
             FileSize = m.FileSize,
             DurationMs = m.DurationMs,
-            Reactions = reactions,
+            Reactions = ParseReactions(m),
             CreatedAt = m.CreatedAt
         };
     }
@@ -161,7 +159,7 @@ public partial class ChatService
         {
             var callerRole = await _db.ChatChannelMembers
                 .Where(m => m.ChannelId == channelId && m.UserId == caller)
-                .Select(m => (string?)m.Role)
+                .Select(m => m.Role)
                 .FirstOrDefaultAsync();
             if (callerRole == null)
                 return Result<bool>.Fail("Kanal bulunamadı", 404);
@@ -185,7 +183,7 @@ public partial class ChatService
         var uid = _currentUser.UserId.GetValueOrDefault();
         var callerRole = await _db.ChatChannelMembers
             .Where(m => m.ChannelId == channelId && m.UserId == uid)
-            .Select(m => (string?)m.Role)
+            .Select(m => m.Role)
             .FirstOrDefaultAsync();
         if (callerRole == null && !_currentUser.IsAdmin)
             return Result<bool>.Fail("Kanal bulunamadı", 404);

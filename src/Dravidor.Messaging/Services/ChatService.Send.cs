@@ -36,8 +36,7 @@ public partial class ChatService
             var attached = await _attachments.AttachToChannelAsync(request.FileUrl, channelId, userId);
             if (attached.HasValue)
             {
-                var (_, fileName) = attached.Value;
-                request.FileName ??= fileName;
+                request.FileName ??= attached.Value.FileName;
             }
         }
 
